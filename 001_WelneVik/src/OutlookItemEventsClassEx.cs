@@ -5,13 +5,13 @@ using System.Reflection;
 using WelneVik.Impl;
 using WelneVik.Impl.Windows;
 using WelneVik.GUI;
-using WelneVik.Shared;
 using System.Text;
 using System.Timers;
 using System.Threading;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using Interop.Redemption;
+using AddinExpress.MSO;
 
 namespace WelneVik
 {
@@ -422,7 +422,7 @@ namespace WelneVik
                 
                 try
                 {
-                    loginSuccess  = SolterexUtility.Logon(settings.SolterexUsername, settings.SolterexPassword, out rem, out originalEmailAddress, out accountType, out isInboxPassphrase, out lastFiveReceivedCount);
+                    loginSuccess  = SolterexUtility.Logon(settings.SolterexUsername, settings.SolterexPassword, ref rem, ref originalEmailAddress, ref accountType, ref isInboxPassphrase, ref lastFiveReceivedCount);
                 }
                 catch(System.Net.WebException we)
                 {
@@ -455,8 +455,7 @@ namespace WelneVik
                     if (d.ShowDialog(SolterexUtility.GetOutlookMainWindowHandle()) == DialogResult.OK)
                     {
                         String msg = null;
-                        // The username is passed for both of the first two arguments.
-                        loginSuccess = SolterexUtility.RemoveInboxPassphrase(settings.SolterexUsername , settings.SolterexUsername , d.InboxPassphrase , out msg );
+                        loginSuccess = SolterexUtility.RemoveInboxPassphrase(settings.SolterexUsername , settings.SolterexPassword , d.InboxPassphrase , ref msg );
                         MessageBox.Show(SolterexUtility.GetOutlookMainWindowHandle(), loginSuccess ? "Your account is successfully upgraded." : msg, loginSuccess ? "Success" : "Error", MessageBoxButtons.OK, loginSuccess ? MessageBoxIcon.Information : MessageBoxIcon.Error);
                     }
                 }

@@ -1,5 +1,6 @@
 using WelneVik;
 using Quartz;
+using System.Threading.Tasks;
 
 namespace WelneVik.Impl
 {
@@ -13,11 +14,12 @@ namespace WelneVik.Impl
         /// meherer einzelne IJob s startet.
         /// </summary>
         /// <param name="context"></param>
-        public void Execute(IJobExecutionContext context)
+        public Task Execute(IJobExecutionContext context)
         {
             // Runs on a Quartz worker thread, not the Outlook UI thread, every time the trigger
             // fires.
             InboxLogic.Instance.SynchronizeInbox(null);
+            return Task.CompletedTask;
         }
     }
 }

@@ -51,7 +51,7 @@ namespace WelneVik.Impl
                 // StdSchedulerFactory hands out the same named default scheduler, which is how
                 // Uninitialize reaches the instance started here.
                 ISchedulerFactory sf = new StdSchedulerFactory();
-                IScheduler sched = sf.GetScheduler();
+                IScheduler sched = sf.GetScheduler().Result;
 
                 sched.Start();
 
@@ -71,7 +71,7 @@ namespace WelneVik.Impl
 
                 // Calling this twice throws, because the job key "CheckInboxJob" already exists,
                 // and the exception is wrapped as SchedulerInitializationException.
-                sched.ScheduleJob(job, trigger);
+                sched.ScheduleJob(job, trigger).Wait();
             }
             catch (Exception se)
             {
@@ -85,7 +85,7 @@ namespace WelneVik.Impl
             try
             {
                 ISchedulerFactory sf = new StdSchedulerFactory();
-                IScheduler sched = sf.GetScheduler();
+                IScheduler sched = sf.GetScheduler().Result;
 
                 // Shutdown without waiting lets a running inbox check keep going while the add-in
                 // unloads.

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Lanlera.Solterex.Net.Shared.Extensions;
 using Microsoft.Office.Interop.Outlook;
 using System.Runtime.InteropServices;
 using log4net;
