@@ -29,7 +29,7 @@ namespace Microsoft.Office.Interop.Outlook
 
         public NameSpace Session { get { return new NameSpace(item.Mapi); } }
 
-        /// <summary>Shows the window (on the calling UI thread) or brings it to the front.</summary>
+        /// <summary>Shows the window (on the calling UI thread) or brings it to the front, and activates it.</summary>
         public void Display()
         {
             if (form == null)
@@ -39,6 +39,7 @@ namespace Microsoft.Office.Interop.Outlook
                 form.Show();
             }
             form.Activate();
+            Activated();
         }
 
         /// <summary>Raises the item's ProcessClose once and closes the window.</summary>
@@ -49,7 +50,11 @@ namespace Microsoft.Office.Interop.Outlook
             closed = true;
             item.RaiseClose();
             if (form != null && !form.IsDisposed)
+            {
+                // Mono disables every window while any modal dialog is open; Outlook closes its own.
+                form.Enabled = true;
                 form.Close();
+            }
             form = null;
             item.Message.Inspector = null;
         }
