@@ -173,7 +173,7 @@ namespace WelneVik.Tests
 
         public static void Click(Form form, DialogResult result)
         {
-            form.Invoke(new Action(() => All(form).OfType<Button>().First(b => b.DialogResult == result).PerformClick()));
+            form.Invoke(new Action(() => All(form).OfType<Button>().First(b => b.DialogResult == result || b.Text.Replace("&", "") == result.ToString()).PerformClick()));
         }
 
         /// <summary>Clicks the button once it shows this text.</summary>
