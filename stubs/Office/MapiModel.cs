@@ -88,7 +88,13 @@ namespace OfficeStandIn
         public MapiAttachment AddAttachment(object source, object displayName)
         {
             string path = (string)source;
-            var attachment = new MapiAttachment { FileName = Path.GetFileName(path), DisplayName = (displayName as string) ?? Path.GetFileName(path), Data = File.ReadAllBytes(path) };
+            var attachment = new MapiAttachment { FileName = Path.GetFileName(path), DisplayName = (displayName as string) ?? Path.GetFileName(path) };
+            using (var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (var data = new MemoryStream())
+            {
+                file.CopyTo(data);
+                attachment.Data = data.ToArray();
+            }
             Attachments.Add(attachment);
             return attachment;
         }

@@ -1,7 +1,8 @@
 // Stand-in for what Windows gives an add-in inside Outlook, which Mono lacks: COM reference counts
 // on Marshal.ReleaseComObject for the stand-in objects, the OUTLOOK process in
-// Process.GetProcessesByName, and that process's main window (the Outlook window most recently
-// shown or activated and still open) in Process.MainWindowHandle and MainWindowTitle.
+// Process.GetProcessesByName, that process's main window (the Outlook window most recently shown
+// or activated and still open) in Process.MainWindowHandle and MainWindowTitle, enough pool
+// threads for the work that an add-in blocks, and windows that several threads may draw.
 // Installed once with Lib.Harmony when a stand-in Outlook application is created.
 using System;
 using System.Collections.Generic;
@@ -34,6 +35,15 @@ namespace OfficeStandIn
                     return;
                 installed = true;
                 processId = Process.GetCurrentProcess().Id;
+                // The add-in blocks pool threads (modal dialogs on timer threads, jobs waiting on web
+                // requests); Mono's pool starts with one thread per core and grows too slowly for that.
+                System.Threading.ThreadPool.SetMinThreads(32, 32);
+                // Mono's HttpWebRequest posts its completions to the caller's synchronization
+                // context, which deadlocks a web request made on a WinForms thread.
+                WindowsFormsSynchronizationContext.AutoInstall = false;
+                // Windows draws windows of several threads safely; Xlib only after XInitThreads.
+                if (Environment.OSVersion.Platform == PlatformID.Unix)
+                    XInitThreads();
                 var harmony = new Harmony("OfficeStandIn.OutlookWindows");
                 harmony.Patch(typeof(Marshal).GetMethod("ReleaseComObject"), prefix: Patch("ReleasePrefix"));
                 harmony.Patch(typeof(Process).GetMethod("GetProcessesByName", new[] { typeof(string) }), postfix: Patch("ProcessesPostfix"));
@@ -59,6 +69,9 @@ namespace OfficeStandIn
             form.TextChanged += (s, e) => { lock (sync) if (seen.ContainsKey(form)) seen[form] = new KeyValuePair<IntPtr, string>(form.Handle, form.Text); };
             form.FormClosed += (s, e) => { lock (sync) { windows.Remove(form); seen.Remove(form); } };
         }
+
+        [DllImport("libX11.so.6")]
+        private static extern int XInitThreads();
 
         private static HarmonyMethod Patch(string name)
         {

@@ -63,7 +63,7 @@ namespace SolterexService
         private static readonly List<string> infoRequests = new List<string>();
         private static int newestVersion;
         private static string downloadUrl;
-        private static long nextRecipientId = 1000;
+        private static long nextRecipientId = DateTime.UtcNow.Ticks / 10000;
 
         public static void Main(string[] args)
         {
@@ -142,6 +142,7 @@ namespace SolterexService
         private static void Respond(HttpListenerResponse response, Reply reply)
         {
             response.StatusCode = reply.Status;
+            response.KeepAlive = false;
             byte[] bytes;
             if (reply.File != null)
             {
@@ -164,7 +165,7 @@ namespace SolterexService
             }
             response.ContentLength64 = bytes.Length;
             response.OutputStream.Write(bytes, 0, bytes.Length);
-            response.OutputStream.Close();
+            response.Close();
         }
 
         private static Reply Dispatch(string endpoint, List<KeyValuePair<string, string>> form, List<StoredAttachment> files)

@@ -76,6 +76,8 @@ namespace WelneVik.Tests
             {
                 service.Kill();
                 service.WaitForExit();
+                lock (serviceLines)
+                    serviceLines.Clear();
             }
             string dir = Path.GetDirectoryName(typeof(OutlookFixture).Assembly.Location);
             service = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" {1} \"{2}\"", Path.Combine(dir, "SolterexService.exe"), WelneVik.Impl.SendParams.HOST, Path.Combine(dir, dataFile)))
@@ -83,8 +85,15 @@ namespace WelneVik.Tests
                 UseShellExecute = false,
                 RedirectStandardOutput = true
             });
-            service.OutputDataReceived += (s, e) => { lock (serviceLines) serviceLines.Add(e.Data); };
-            service.BeginOutputReadLine();
+            // A thread of its own: a blocked read on a pool thread would starve the web requests.
+            StreamReader output = service.StandardOutput;
+            new Thread(() =>
+            {
+                string line;
+                while ((line = output.ReadLine()) != null)
+                    lock (serviceLines)
+                        serviceLines.Add(line);
+            }) { IsBackground = true }.Start();
             Assert.True(SpinWait.SpinUntil(() => ServiceSaid("listening"), 20000), "the service did not start");
         }
 
@@ -168,19 +177,26 @@ namespace WelneVik.Tests
             Form box = WaitForForm(f => f.GetType().Name == "MessageBoxForm");
             string text = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
             Click(box, answer);
+            WaitClosed(box);
             return text;
         }
 
+        public static void WaitClosed(Form form)
+        {
+            Assert.True(SpinWait.SpinUntil(() => !form.Visible, 10000), form.Text + " stays open");
+        }
+
+        /// <summary>Clicks without waiting, since the click may open a modal dialog.</summary>
         public static void Click(Form form, DialogResult result)
         {
-            form.Invoke(new Action(() => All(form).OfType<Button>().First(b => b.DialogResult == result || b.Text.Replace("&", "") == result.ToString()).PerformClick()));
+            form.BeginInvoke(new Action(() => All(form).OfType<Button>().First(b => b.DialogResult == result || b.Text.Replace("&", "") == result.ToString()).PerformClick()));
         }
 
         /// <summary>Clicks the button once it shows this text.</summary>
         public static void Click(Form form, string buttonText)
         {
             Assert.True(SpinWait.SpinUntil(() => All(form).OfType<Button>().Any(b => b.Text == buttonText), 30000), "no button " + buttonText);
-            form.Invoke(new Action(() => All(form).OfType<Button>().First(b => b.Text == buttonText).PerformClick()));
+            form.BeginInvoke(new Action(() => All(form).OfType<Button>().First(b => b.Text == buttonText).PerformClick()));
         }
 
         public static T Control<T>(Form form, string name) where T : Control

@@ -44,6 +44,7 @@ namespace WelneVik.Tests
                 OutlookFixture.Control<CheckBox>(dialog, "checkBoxInvite").Checked = invite;
             }));
             OutlookFixture.Click(dialog, DialogResult.OK);
+            OutlookFixture.WaitClosed(dialog);
         }
 
         /// <summary>Waits for the send to finish, closes the progress dialog and returns its last status.</summary>
@@ -53,6 +54,7 @@ namespace WelneVik.Tests
             Label status = OutlookFixture.Control<Label>(progress, "labelStatus");
             Assert.True(SpinWait.SpinUntil(() => status.Text.Contains("Temp files deleted successfully.") || status.Text.StartsWith("Error"), 30000), status.Text);
             OutlookFixture.Click(progress, "Close");
+            OutlookFixture.WaitClosed(progress);
             return status.Text;
         }
 
@@ -124,7 +126,7 @@ namespace WelneVik.Tests
             outlook.StartOnUi(() => inline.Send());
             Form password = OutlookFixture.WaitForForm(f => f.Name == "PasswordEntryDlg");
             OutlookFixture.Click(password, DialogResult.Cancel);
-            Assert.True(SpinWait.SpinUntil(() => !password.Visible, 10000));
+            OutlookFixture.WaitClosed(password);
             Assert.False(inline.Sent);
             outlook.OnUi(() => inline.Close(OlInspectorClose.olDiscard));
         }

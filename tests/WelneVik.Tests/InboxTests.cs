@@ -1,0 +1,89 @@
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using OfficeStandIn;
+using Xunit;
+
+namespace WelneVik.Tests
+{
+    [Collection("Outlook")]
+    public class InboxTests
+    {
+        private readonly OutlookFixture outlook;
+
+        public InboxTests(OutlookFixture outlook)
+        {
+            this.outlook = outlook;
+            outlook.OnUi(() =>
+            {
+                outlook.Settings.ConfigureLater = false;
+                outlook.Settings.SolterexUsername = OutlookFixture.Alice;
+                outlook.Settings.SolterexPassword = "alicepass";
+            });
+        }
+
+        /// <summary>Alice sends herself a protected message, which the service puts in her inbox.</summary>
+        private void SendToSelf(string subject, params string[] files)
+        {
+            var item = outlook.NewMessage(OutlookFixture.Alice, subject, files);
+            outlook.Toggle(item, true);
+            outlook.StartOnUi(() => item.Send());
+            SendTests.FinishProgress();
+        }
+
+        /// <summary>Clicks "Check for new messages" and returns the last status once it is finished.</summary>
+        private string CheckForNewMessages()
+        {
+            outlook.StartOnUi(() => outlook.Module.RibbonButtons.First(b => b.Caption == "Check for new messages").DoClick(outlook.Window, false));
+            Form progress = OutlookFixture.WaitForForm(f => f.Name == "SolterexInboxProgress");
+            Label status = OutlookFixture.Control<Label>(progress, "labelStatus");
+            OutlookFixture.Click(progress, "Close");
+            OutlookFixture.WaitClosed(progress);
+            return status.Text;
+        }
+
+        [Fact]
+        public void CheckForNewMessagesDownloadsThemOnceIntoTheSolterexInbox()
+        {
+            string file = SendTests.TempFile("minutes.txt", 1234);
+            SendToSelf("Minutes", file);
+            int before = outlook.Count("Solterex", "Inbox");
+
+            CheckForNewMessages();
+
+            MapiMessage received = outlook.Folder("Solterex", "Inbox").Items.Last();
+            Assert.Equal(before + 1, outlook.Count("Solterex", "Inbox"));
+            Assert.Equal("Minutes", received.Subject);
+            Assert.Equal(OutlookFixture.Alice, received.SenderEmail);
+            Assert.True(received.UnRead);
+            Assert.Equal(File.ReadAllBytes(file), received.Attachments.Single().Data);
+            Assert.Equal("Yes", received.UserProperties.Single(p => p.Name == AddinModule.USE_SOLTEREX_PROP_NAME).Value);
+            Assert.NotEmpty(Settings.Load().InboxIndex.IDs);
+
+            Assert.Equal("There are 0 messages in your inbox.", CheckForNewMessages());
+            Assert.Equal(before + 1, outlook.Count("Solterex", "Inbox"));
+        }
+
+        [Fact]
+        public void IdsGoneFromTheServiceLeaveTheIndex()
+        {
+            SendToSelf("Before restart");
+            CheckForNewMessages();
+            outlook.StartService("accounts.txt");
+            SendToSelf("After restart");
+
+            CheckForNewMessages();
+
+            Assert.Equal(1, outlook.Settings.InboxIndex.IDs.Count);
+            Assert.Equal("After restart", outlook.Folder("Solterex", "Inbox").Items.Last().Subject);
+        }
+
+        [Fact]
+        public void AnUnconfiguredAccountIsToldToConfigureFirst()
+        {
+            outlook.OnUi(() => outlook.Settings.ConfigureLater = true);
+            Assert.StartsWith("Your solterex account is not configured", CheckForNewMessages());
+        }
+    }
+}
