@@ -2,12 +2,14 @@
 // on Marshal.ReleaseComObject for the stand-in objects, the OUTLOOK process in
 // Process.GetProcessesByName, that process's main window (the Outlook window most recently shown
 // or activated and still open) in Process.MainWindowHandle and MainWindowTitle, enough pool
-// threads for the work that an add-in blocks, and windows that several threads may draw.
+// threads for the work that an add-in blocks, and windows that several threads may draw (without a
+// text caret).
 // Installed once with Lib.Harmony when a stand-in Outlook application is created.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using HarmonyLib;
@@ -49,6 +51,12 @@ namespace OfficeStandIn
                 harmony.Patch(typeof(Process).GetMethod("GetProcessesByName", new[] { typeof(string) }), postfix: Patch("ProcessesPostfix"));
                 harmony.Patch(typeof(Process).GetProperty("MainWindowHandle").GetGetMethod(), prefix: Patch("HandlePrefix"));
                 harmony.Patch(typeof(Process).GetProperty("MainWindowTitle").GetGetMethod(), prefix: Patch("TitlePrefix"));
+                // Mono's X11 driver keeps one text caret for all threads and may draw it after
+                // another thread freed it; the caret is not drawn.
+                Type x11 = typeof(Form).Assembly.GetType("System.Windows.Forms.XplatUIX11");
+                if (x11 != null)
+                    foreach (string name in new[] { "ShowCaret", "HideCaret" })
+                        harmony.Patch(x11.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance), prefix: Patch("Skip"));
             }
         }
 
@@ -75,7 +83,12 @@ namespace OfficeStandIn
 
         private static HarmonyMethod Patch(string name)
         {
-            return new HarmonyMethod(typeof(OutlookWindows).GetMethod(name, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic));
+            return new HarmonyMethod(typeof(OutlookWindows).GetMethod(name, BindingFlags.Static | BindingFlags.NonPublic));
+        }
+
+        private static bool Skip()
+        {
+            return false;
         }
 
         private static bool ReleasePrefix(object o, ref int __result)

@@ -87,9 +87,9 @@ namespace WelneVik.Impl
                 ISchedulerFactory sf = new StdSchedulerFactory();
                 IScheduler sched = sf.GetScheduler().Result;
 
-                // Shutdown without waiting lets a running inbox check keep going while the add-in
-                // unloads.
-                sched.Shutdown();
+                // Shutdown without waiting for jobs lets a running inbox check keep going while the
+                // add-in unloads; the scheduler itself is shut down before a new one is asked for.
+                sched.Shutdown().Wait();
             }
             catch (Exception e)
             {
