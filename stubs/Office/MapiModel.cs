@@ -246,6 +246,7 @@ namespace OfficeStandIn
         public MapiMessage NewMessage()
         {
             var message = new MapiMessage();
+            message.SetBody(string.Empty);
             lock (Lock)
                 unfiled[message.EntryID] = message;
             return message;

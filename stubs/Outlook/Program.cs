@@ -108,11 +108,12 @@ namespace OutlookHost
             if (now != shown)
             {
                 shown = now;
+                MapiFolder selected = CurrentFolder;
                 folders.Nodes.Clear();
                 foreach (MapiStore store in mapi.Stores.ToList())
                     folders.Nodes.Add(Node(store.Root, store.Name));
                 folders.ExpandAll();
-                folders.SelectedNode = folders.Nodes[0].Nodes[0];
+                folders.SelectedNode = Find(folders.Nodes, selected) ?? folders.Nodes[0].Nodes[0];
             }
             ShowItems();
         }
@@ -123,6 +124,17 @@ namespace OutlookHost
             foreach (MapiFolder child in folder.Folders.ToList())
                 node.Nodes.Add(Node(child, child.Name));
             return node;
+        }
+
+        private static TreeNode Find(TreeNodeCollection nodes, MapiFolder folder)
+        {
+            foreach (TreeNode node in nodes)
+            {
+                TreeNode found = node.Tag == folder ? node : Find(node.Nodes, folder);
+                if (found != null)
+                    return found;
+            }
+            return null;
         }
 
         private void ShowItems()

@@ -75,7 +75,7 @@ namespace WelneVik.Tests
 
             CheckForNewMessages();
 
-            Assert.Equal(1, outlook.Settings.InboxIndex.IDs.Count);
+            Assert.Single(outlook.Settings.InboxIndex.IDs);
             Assert.Equal("After restart", outlook.Folder("Solterex", "Inbox").Items.Last().Subject);
         }
 
