@@ -1,7 +1,7 @@
 // Stand-in for the MAPI message store behind Outlook and Redemption: one in-memory model of stores,
 // folders, messages and one-off address entries, shared by the Outlook and the Redemption stand-ins
 // so that an item seen through either is the same message. A store added with a file path is kept
-// in that file (XML) and read back from it on the next run.
+// in that file (XML), and the profile reads it back from there on the next run.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -235,7 +235,16 @@ namespace OfficeStandIn
             foreach (string name in new[] { "Inbox", "Drafts", "Sent Items" })
                 store.Root.Folders.Add(new MapiFolder { Name = name, Store = store });
             Stores.Add(store);
+            if (File.Exists(ProfileFile))
+                foreach (string path in File.ReadAllLines(ProfileFile))
+                    Stores.Add(MapiStore.Open(path));
             Current = this;
+        }
+
+        /// <summary>The data files that the profile has added, as Outlook's profile remembers them.</summary>
+        private string ProfileFile
+        {
+            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "OutlookStandIn", UserAddress + ".stores"); }
         }
 
         public MapiFolder DefaultFolder(string name)
@@ -278,6 +287,8 @@ namespace OfficeStandIn
                 {
                     store = MapiStore.Open(filePath);
                     Stores.Add(store);
+                    Directory.CreateDirectory(Path.GetDirectoryName(ProfileFile));
+                    File.WriteAllLines(ProfileFile, Stores.Where(s => s.FilePath != null).Select(s => s.FilePath));
                 }
                 return store;
             }
