@@ -68,7 +68,7 @@ namespace Microsoft.Office.Interop.Outlook
 
     internal class InspectorForm : Form
     {
-        internal readonly Inspector Inspector;
+        private readonly Inspector Inspector;
         private readonly MailItem item;
         private readonly ListBox attachments = new ListBox { Dock = DockStyle.Fill };
 

@@ -39,11 +39,6 @@ namespace Microsoft.Office.Interop.Outlook
         {
             return new MailItem(Mapi, Mapi.NewMessage());
         }
-
-        public Inspector ActiveInspector()
-        {
-            return OutlookWindows.Active is InspectorForm form ? form.Inspector : null;
-        }
     }
 
     public class _NameSpace : ComObject
@@ -110,7 +105,6 @@ namespace Microsoft.Office.Interop.Outlook
 
         public string FilePath { get { return store.FilePath; } }
         public string StoreID { get { return store.StoreID; } }
-        public string DisplayName { get { return store.Name; } }
     }
 
     public class MailItem : ComObject
@@ -226,13 +220,6 @@ namespace Microsoft.Office.Interop.Outlook
         public int Count { get { return message.Recipients.Count; } }
 
         public Recipient this[object index] { get { return new Recipient(message.Recipients[(int)index - 1]); } }
-
-        public Recipient Add(string name)
-        {
-            MapiRecipient recipient = MapiSession.Resolve(name);
-            message.Recipients.Add(recipient);
-            return new Recipient(recipient);
-        }
     }
 
     public class Recipient : ComObject

@@ -24,11 +24,6 @@ namespace OfficeStandIn
         private static int processId;
         private static bool installed;
 
-        internal static Form Active
-        {
-            get { lock (sync) return windows.LastOrDefault(); }
-        }
-
         internal static void Install()
         {
             lock (sync)

@@ -251,7 +251,6 @@ namespace Interop.Redemption
         [System.Runtime.CompilerServices.IndexerName("Fields")]
         public object this[int propTag]
         {
-            get { var p = Message.NamedProperties.FirstOrDefault(n => n.Name == propTag.ToString("X8")); return p == null ? null : p.Value; }
             set
             {
                 Message.NamedProperties.RemoveAll(n => n.Name == propTag.ToString("X8"));
