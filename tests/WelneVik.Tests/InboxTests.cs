@@ -15,12 +15,7 @@ namespace WelneVik.Tests
         public InboxTests(OutlookFixture outlook)
         {
             this.outlook = outlook;
-            outlook.OnUi(() =>
-            {
-                outlook.Settings.ConfigureLater = false;
-                outlook.Settings.SolterexUsername = OutlookFixture.Alice;
-                outlook.Settings.SolterexPassword = "alicepass";
-            });
+            outlook.SignInAlice();
         }
 
         /// <summary>Alice sends herself a protected message, which the service puts in her inbox.</summary>

@@ -62,6 +62,19 @@ namespace WelneVik.Tests
             get { return (MapiSession)App.Session.MAPIOBJECT; }
         }
 
+        /// <summary>Alice signed in, no stored passwords, no asking at send time.</summary>
+        public void SignInAlice()
+        {
+            OnUi(() =>
+            {
+                Settings.Entries.Clear();
+                Settings.UseAlwaysAsk = false;
+                Settings.ConfigureLater = false;
+                Settings.SolterexUsername = Alice;
+                Settings.SolterexPassword = "alicepass";
+            });
+        }
+
         /// <summary>Settings as the tests start from: Alice signed in, no start-up work.</summary>
         public static void WriteSettings(Action<Settings> change)
         {

@@ -18,14 +18,7 @@ namespace WelneVik.Tests
         public SendTests(OutlookFixture outlook)
         {
             this.outlook = outlook;
-            outlook.OnUi(() =>
-            {
-                outlook.Settings.Entries.Clear();
-                outlook.Settings.UseAlwaysAsk = false;
-                outlook.Settings.ConfigureLater = false;
-                outlook.Settings.SolterexUsername = OutlookFixture.Alice;
-                outlook.Settings.SolterexPassword = "alicepass";
-            });
+            outlook.SignInAlice();
         }
 
         public static string TempFile(string name, int size)
