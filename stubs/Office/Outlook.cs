@@ -11,8 +11,8 @@ namespace Microsoft.Office.Interop.Outlook
 {
     public enum OlItemType { olMailItem = 0 }
     public enum OlAttachmentType { olByValue = 1 }
-    public enum OlInspectorClose { olSave = 0, olDiscard = 1, olPromptForSave = 2 }
-    public enum OlStoreType { olStoreDefault = 1, olStoreUnicode = 2, olStoreANSI = 3 }
+    public enum OlInspectorClose { olSave = 0, olDiscard = 1 }
+    public enum OlStoreType { olStoreDefault = 1 }
     public enum OlUserPropertyType { olText = 1 }
 
     public class _Application : ComObject

@@ -39,7 +39,6 @@ namespace SolterexService
     {
         public int Id;
         public string FromEmail, FromName, To, Subject, Body, Passphrase, Key;
-        public bool ReturnReceipt, Invite;
         public DateTime DateSent;
         public List<StoredAttachment> Attachments = new List<StoredAttachment>();
         public List<StoredRecipient> Recipients = new List<StoredRecipient>();
@@ -60,7 +59,6 @@ namespace SolterexService
         private static readonly object sync = new object();
         private static readonly List<Account> accounts = new List<Account>();
         private static readonly List<StoredMessage> messages = new List<StoredMessage>();
-        private static readonly List<string> infoRequests = new List<string>();
         private static int newestVersion;
         private static string downloadUrl;
         private static long nextRecipientId = DateTime.UtcNow.Ticks / 10000;
@@ -219,7 +217,6 @@ namespace SolterexService
                 case "Service/SendInfoRequest":
                     if (account == null)
                         return Error(badLogin);
-                    infoRequests.Add(Value(form, "RecipientEmail") + ": " + Value(form, "Info"));
                     return Text("OK\r\nInfo request sent to " + Value(form, "RecipientEmail") + ".", "OK");
                 case "Service":
                     return Upload(account, form, files);
@@ -281,8 +278,6 @@ namespace SolterexService
                 Body = Value(form, "Message"),
                 Passphrase = Value(form, "Passphrase"),
                 Key = Value(form, "Key"),
-                ReturnReceipt = string.Equals(Value(form, "returnRecpt"), "True", StringComparison.OrdinalIgnoreCase),
-                Invite = invite,
                 DateSent = DateTime.Now
             };
             for (int i = 0; i < files.Count; i++)

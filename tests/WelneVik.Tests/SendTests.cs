@@ -182,8 +182,9 @@ namespace WelneVik.Tests
         [Fact]
         public void ServiceErrorReplyIsShownInTheProgressDialog()
         {
+            // An empty password stored before the password dialog refused one.
+            outlook.OnUi(() => outlook.Settings.Entries.Add(new PasswordEntry { EmailAddress = "erin@elsewhere.test", Password = string.Empty }));
             MailItem item = SendProtected("erin@elsewhere.test", "No password");
-            AnswerPassword(string.Empty, false);
             Assert.Equal("Error: A password is needed for recipients who are not Solterex messaging users.", FinishProgress());
             Assert.False(item.Sent);
             outlook.OnUi(() => item.Close(OlInspectorClose.olDiscard));

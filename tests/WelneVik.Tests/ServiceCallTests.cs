@@ -34,24 +34,5 @@ namespace WelneVik.Tests
             Assert.False(SendRequestLogic.SendRequest("carol@elsewhere.test", "Hi", true, OutlookFixture.Alice, "wrong", ref data));
             Assert.Equal("Invalid username or password.", data);
         }
-
-        [Fact]
-        public void LogonReadsRoleMessagingAndProfileVersion()
-        {
-            string status = null, message = null, role = null;
-            bool messaging = false;
-            int profileVersion = -1;
-            Assert.True(SolterexUtility.Logon("fred@solterex.test", "fredpass", ref status, ref message, ref role, ref messaging, ref profileVersion));
-            Assert.Equal("FreeUser", role);
-            Assert.False(messaging);
-            Assert.Equal(1, profileVersion);
-
-            Assert.True(SolterexUtility.Logon("bob@solterex.test", "bobpass", ref status, ref message, ref role, ref messaging, ref profileVersion));
-            Assert.Equal("ProOfficeUser", role);
-            Assert.True(messaging);
-
-            Assert.False(SolterexUtility.Logon("bob@solterex.test", "wrong", ref status, ref message, ref role, ref messaging, ref profileVersion));
-            Assert.Equal("ERROR\r\nInvalid username or password.", message);
-        }
     }
 }

@@ -17,6 +17,7 @@ namespace WelneVik.GUI
         public PasswordEntryDlg()
         {
             InitializeComponent();
+            UpdateOK();
         }
 
         public string Password
@@ -33,6 +34,14 @@ namespace WelneVik.GUI
         {
             textBoxPassword.Text = string.Empty;
             checkBoxInvite.Checked = false;
+        }
+
+        /// <summary>
+        ///   A remembered password must not be empty (the settings grid's rule), unless the recipients are invited.
+        /// </summary>
+        private void UpdateOK()
+        {
+            buttonOK.Enabled = textBoxPassword.Text.Length > 0 || checkBoxInvite.Checked;
         }
 
         private void InitializeComponent()
@@ -59,19 +68,21 @@ namespace WelneVik.GUI
             textBoxPassword.Size = new Size(360, 20);
             textBoxPassword.TabIndex = 1;
             textBoxPassword.UseSystemPasswordChar = true;
+            textBoxPassword.TextChanged += (sender, e) => UpdateOK();
             // 
             // checkBoxInvite
             // 
             checkBoxInvite.Location = new Point(12, 70);
             checkBoxInvite.Name = "checkBoxInvite";
-            checkBoxInvite.Size = new Size(360, 20);
+            checkBoxInvite.Size = new Size(360, 32);
             checkBoxInvite.TabIndex = 2;
             checkBoxInvite.Text = "Invite the recipients to Solterex (the password is not remembered)";
+            checkBoxInvite.CheckedChanged += (sender, e) => UpdateOK();
             // 
             // buttonOK
             // 
             buttonOK.DialogResult = DialogResult.OK;
-            buttonOK.Location = new Point(206, 100);
+            buttonOK.Location = new Point(206, 112);
             buttonOK.Name = "buttonOK";
             buttonOK.Size = new Size(80, 23);
             buttonOK.TabIndex = 3;
@@ -80,7 +91,7 @@ namespace WelneVik.GUI
             // buttonCancel
             // 
             buttonCancel.DialogResult = DialogResult.Cancel;
-            buttonCancel.Location = new Point(292, 100);
+            buttonCancel.Location = new Point(292, 112);
             buttonCancel.Name = "buttonCancel";
             buttonCancel.Size = new Size(80, 23);
             buttonCancel.TabIndex = 4;
@@ -90,7 +101,7 @@ namespace WelneVik.GUI
             // 
             AcceptButton = buttonOK;
             CancelButton = buttonCancel;
-            ClientSize = new Size(384, 135);
+            ClientSize = new Size(384, 147);
             Controls.Add(labelPassword);
             Controls.Add(textBoxPassword);
             Controls.Add(checkBoxInvite);

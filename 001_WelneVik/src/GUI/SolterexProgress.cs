@@ -13,6 +13,7 @@ namespace WelneVik.GUI
         private ProgressBar progressBar;
         private Button buttonCancel;
         private bool finished;
+        private int shownPercent;
 
         public SolterexProgress()
         {
@@ -34,9 +35,16 @@ namespace WelneVik.GUI
             });
         }
 
+        /// <summary>
+        ///   Goes to the UI thread only when the shown percentage changes.
+        /// </summary>
         public void UpdateProgress(long done, long total)
         {
-            OnUiThread(() => progressBar.Value = total > 0 ? (int) Math.Min(100, Math.Max(0, done * 100 / total)) : 0);
+            int percent = total > 0 ? (int) Math.Min(100, Math.Max(0, done * 100 / total)) : 0;
+            if (percent == shownPercent)
+                return;
+            shownPercent = percent;
+            OnUiThread(() => progressBar.Value = percent);
         }
 
         public void SetStatusString(string status)
