@@ -349,7 +349,7 @@ namespace WelneVik
                     _mitem = ItemObj as MailItem;
                     // The timer fires once after about 200 ms on a thread-pool thread, because
                     // AutoReset is false. _mitem must be set before Start, since processSendEx
-                    // reads it and releases it in its finally block.
+                    // reads it and clears it in its finally block.
                     _timer.Start();
 
                     Log.DebugFormat("Outlook event canceled: {0}", e.Cancel);
@@ -375,10 +375,9 @@ namespace WelneVik
 
                     if (item != null)
                     {
-                        int intRef = Marshal.ReleaseComObject(item.Item);
+                        // item.Item is the framework's own ItemObj: cleared, not released.
                         item.Item = null;
-                        Log.Debug(intRef);
-                        intRef = Marshal.ReleaseComObject(item);
+                        int intRef = Marshal.ReleaseComObject(item);
                         item = null;
                         Log.Debug(intRef);
                     }
@@ -621,10 +620,9 @@ namespace WelneVik
                         saveAttachments = SolterexUtility.SaveAttachmentsTemp(_mitem);
                     }
 
-                    // This takes only the text between the body tags. "." does not match newlines
-                    // without Singleline, so a body spanning several lines fails to match and the
-                    // whole HTMLBody is sent instead.
-                    Regex r = new Regex("(?'startTag'<body[a-zA-Z\\s=-]*>)(?'msg'.*)(?'endTag'</body>)");
+                    // This takes only the text between the body tags, over several lines and whatever
+                    // the body tag's attributes; without body tags the whole HTMLBody is sent.
+                    Regex r = new Regex("(?'startTag'<body[^>]*>)(?'msg'.*)(?'endTag'</body>)", RegexOptions.Singleline);
                     Match m = r.Match(_mitem.HTMLBody);
                     string content = string.Empty;
                     if (m.Success && m.Groups.Count > 1)
@@ -665,14 +663,10 @@ namespace WelneVik
             }
             finally
             {
-                // _mitem is released and cleared on every path, including the early returns. A
-                // later send must therefore set it again before starting the timer.
-                if (_mitem != null)
-                {
-                    int intRef = Marshal.ReleaseComObject(_mitem);
-                    _mitem = null;
-                    Log.Debug(intRef);
-                }
+                // _mitem is cleared on every path, including the early returns, but not released:
+                // it is the framework's own ItemObj. A later send must set it again before
+                // starting the timer.
+                _mitem = null;
                 if (rdoMail != null)
                 {
                     int intRef = Marshal.ReleaseComObject(rdoMail);

@@ -1,8 +1,10 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using OfficeStandIn;
+using WelneVik.Impl;
 using Xunit;
 
 namespace WelneVik.Tests
@@ -58,6 +60,13 @@ namespace WelneVik.Tests
 
             Assert.Equal("There are 0 messages in your inbox.", CheckForNewMessages());
             Assert.Equal(before + 1, outlook.Count("Solterex", "Inbox"));
+
+            outlook.OnUi(() => outlook.Settings.InboxIndex = null);
+            Assert.Equal("There are 0 messages in your inbox.", CheckForNewMessages());
+            Assert.NotNull(Settings.Load().InboxIndex);
+
+            long done = 0, total = 0;
+            Assert.Throws<ApplicationException>(() => InboxLogic.Instance.GetAttachment(0, 1, OutlookFixture.Alice, "alicepass", null, ref done, ref total));
         }
 
         [Fact]
@@ -72,6 +81,30 @@ namespace WelneVik.Tests
 
             Assert.Single(outlook.Settings.InboxIndex.IDs);
             Assert.Equal("After restart", outlook.Folder("Solterex", "Inbox").Items.Last().Subject);
+        }
+
+        [Fact]
+        public void PasswordsWithFormCharactersSignInAndCheckTheInbox()
+        {
+            const string user = "amy@solterex.test", password = "a&b+c%d=e", passphrase = "x&y+z=1";
+            string data = Path.Combine(Path.GetTempPath(), "accounts-amy.txt");
+            File.WriteAllLines(data, new[] { string.Format("account {0} {1} ProUser true 1 {2}", user, password, passphrase) });
+            outlook.StartService(data);
+            try
+            {
+                string status = null, message = null, role = null;
+                bool messaging = false;
+                int profileVersion = 0;
+                Assert.True(SolterexUtility.Logon(user, password, ref status, ref message, ref role, ref messaging, ref profileVersion));
+                Assert.True(SolterexUtility.ValidateInboxPassphrase(user, password, passphrase, ref status, ref message));
+                outlook.OnUi(() => { outlook.Settings.SolterexUsername = user; outlook.Settings.SolterexPassword = password; });
+                Assert.Equal("No new messages.", CheckForNewMessages());
+            }
+            finally
+            {
+                outlook.StartService("accounts.txt");
+                outlook.SignInAlice();
+            }
         }
 
         [Fact]

@@ -130,6 +130,12 @@ namespace WelneVik.Tests
             SendProtected("bob@solterex.test", "For Bob only");
             Assert.StartsWith("Your message has been sent", FinishProgress());
             Assert.True(outlook.ServiceSaid("to bob@solterex.test, 0 attachments (0 bytes), no passphrase"));
+
+            string first = TempFile("notes.txt", 10), second = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "other")).FullName, "notes.txt");
+            File.WriteAllBytes(second, new byte[25]);
+            SendProtected("bob@solterex.test", "Two notes", first, second);
+            FinishProgress();
+            Assert.True(outlook.ServiceSaid("to bob@solterex.test, 2 attachments (35 bytes), no passphrase"));
         }
 
         [Fact]

@@ -331,8 +331,7 @@ namespace WelneVik.GUI
 
             foreach (DataRow row in data.Rows)
             {
-                // The row's index in the bound table is used as the grid row index.
-                index = data.Rows.IndexOf(row);
+                index = gridRowIndex(row);
 
                 if (string.IsNullOrEmpty(row["EmailAddress"].ToString()))
                 {
@@ -373,15 +372,22 @@ namespace WelneVik.GUI
             var dupes = list.GroupBy(x => x.EmailAddress).Where(grp => grp.Count() > 1).SelectMany(x => x).ToList();
             foreach (var dupe in dupes)
             {
-                // The entries list mirrors data.Rows in order, so its index doubles as the grid
-                // row index.
-                index = list.IndexOf(dupe);
+                // The entries list mirrors data.Rows in order, which the grid's sort may not.
+                index = gridRowIndex(data.Rows[list.IndexOf(dupe)]);
                 dataGridView1.Rows[index].ErrorText = "Duplicate email in list.";
                 rslt = false;
             }
 
 
             return rslt;
+        }
+
+        /// <summary>
+        /// The grid row that shows a row of the bound table, wherever sorting has put it.
+        /// </summary>
+        private int gridRowIndex(DataRow row)
+        {
+            return dataGridView1.Rows.Cast<DataGridViewRow>().First(r => r.DataBoundItem is DataRowView && ((DataRowView) r.DataBoundItem).Row == row).Index;
         }
 
         #region InitializeComponent

@@ -58,7 +58,7 @@ namespace WelneVik.Impl
             {
                 WebRequest req = WebRequest.Create(SendParams.HOST + "ServiceEx/GetInboxIndex");
                 req.Method = "POST";
-                string requestString = String.Format("acctUsername={0}&acctPassword={1}", acctUsername, acctPassword);
+                string requestString = String.Format("acctUsername={0}&acctPassword={1}", WebUtility.UrlEncode(acctUsername), WebUtility.UrlEncode(acctPassword));
                 byte[] postBytes = Encoding.UTF8.GetBytes(requestString);
 
                 req.ContentType = "application/x-www-form-urlencoded";
@@ -98,7 +98,7 @@ namespace WelneVik.Impl
                 WebRequest req = WebRequest.Create(SendParams.HOST + "Service/GetUnreadRecipientIds");
                 req.Method = "POST";
                 string requestString = String.Format("idsCSV={0}&acctUsername={1}&acctPassword={2}", recptIdsCSV,
-                    acctUsername, acctPassword);
+                    WebUtility.UrlEncode(acctUsername), WebUtility.UrlEncode(acctPassword));
                 byte[] postBytes = Encoding.UTF8.GetBytes(requestString);
 
                 req.ContentType = "application/x-www-form-urlencoded";
@@ -146,9 +146,7 @@ namespace WelneVik.Impl
             catch (System.Exception ex)
             {
                 Log.Error(ex.Message, ex);
-                // Returns null on any exception. SynchronizeInbox reports that as "No new
-                // messages." rather than as an error.
-                return null;
+                return new ClientRequestResult<MessagesList>(null, false, ex.Message);
             }
         }
 
@@ -161,7 +159,7 @@ namespace WelneVik.Impl
                 WebRequest req = WebRequest.Create(SendParams.HOST + "Service/GetClientMessage");
                 req.Method = "POST";
                 string requestString = String.Format("recipientID={0}&acctUsername={1}&acctPassword={2}", recipientID,
-                    acctUsername, acctPassword);
+                    WebUtility.UrlEncode(acctUsername), WebUtility.UrlEncode(acctPassword));
                 byte[] postBytes = Encoding.UTF8.GetBytes(requestString);
 
                 req.ContentType = "application/x-www-form-urlencoded";
@@ -208,7 +206,7 @@ namespace WelneVik.Impl
                 req.Method = "POST";
                 string requestString = String.Format(
                     "messageID={0}&attachmentID={1}&acctUsername={2}&acctPassword={3}", messageID, attachmentID,
-                    acctUsername, acctPassword);
+                    WebUtility.UrlEncode(acctUsername), WebUtility.UrlEncode(acctPassword));
                 byte[] postBytes = Encoding.UTF8.GetBytes(requestString);
 
                 req.ContentType = "application/x-www-form-urlencoded";
@@ -228,8 +226,7 @@ namespace WelneVik.Impl
                     using (Stream responseStream = response.GetResponseStream())
                     {
                         // Non-OK statuses are turned into an ApplicationException carrying the
-                        // server text, but the catch below logs it and returns null. The caller's
-                        // ApplicationException handler is therefore not reached from here.
+                        // server text, which reaches the caller's ApplicationException handler.
                         if (((HttpWebResponse) response).StatusCode != HttpStatusCode.OK)
                         {
                             StreamReader sr = new StreamReader(responseStream);
@@ -287,7 +284,7 @@ namespace WelneVik.Impl
             catch (System.Exception ex)
             {
                 Log.Error(ex.Message, ex);
-                return null;
+                throw ex as ApplicationException ?? new ApplicationException("Error downloading attachment. " + ex.Message, ex);
             }
         }
 
@@ -298,7 +295,7 @@ namespace WelneVik.Impl
                 WebRequest req = WebRequest.Create(SendParams.HOST + "Service/EnableMessaging");
                 req.Method = "POST";
                 string requestString = String.Format("acctUsername={0}&acctPassword={1}&inboxPassphrase={2}",
-                    acctUsername, acctPassword, inboxPassphrase);
+                    WebUtility.UrlEncode(acctUsername), WebUtility.UrlEncode(acctPassword), WebUtility.UrlEncode(inboxPassphrase));
                 byte[] postBytes = Encoding.UTF8.GetBytes(requestString);
 
                 req.ContentType = "application/x-www-form-urlencoded";
@@ -309,15 +306,13 @@ namespace WelneVik.Impl
                 postStream.Close();
 
 
-                WebResponse response = req.GetResponse();
-                string status = ((HttpWebResponse) response).StatusDescription;
-
-                Stream responseStream = response.GetResponseStream();
-                StreamReader sr = new StreamReader(responseStream);
-                string res = sr.ReadToEnd();
-                sr.Close();
-                responseStream.Close();
-                response.Close();
+                string res;
+                using (WebResponse response = req.GetResponse())
+                using (StreamReader sr = new StreamReader(response.GetResponseStream()))
+                {
+                    string status = ((HttpWebResponse) response).StatusDescription;
+                    res = sr.ReadToEnd();
+                }
 
                 // The reply is expected as a status line followed by a message line. The text
                 // after the first CRLF-separated line becomes the message whether or not the
@@ -414,7 +409,6 @@ namespace WelneVik.Impl
             // parameter lets this be used as a thread start callback.
             lock (_lock)
             {
-                _synchInProgress = true;
                 SolterexInboxProgress listener = progressListenerObj as SolterexInboxProgress;
                 var addin = (AddinModule) AddinExpress.MSO.ADXAddinModule.CurrentInstance;
                 Settings settings = addin.Settings;
@@ -431,6 +425,7 @@ namespace WelneVik.Impl
                     }
                     return;
                 }
+                _synchInProgress = true;
                 RDOSession outlookSession = null;
                 RDOFolder inboxFolder = null;
                 RDOMail redemptionExMail = null;
@@ -468,10 +463,9 @@ namespace WelneVik.Impl
                         }
                         return;
                     }
-                    InboxIndex clientIndex = settings.InboxIndex; //index that represents what we already downloaded 
-                    // clientIndex may be null here; GetMessageIdsToDownload accepts that. The
-                    // failure branches below add to clientIndex.IDs directly, though, while only
-                    // the success branch creates the index first.
+                    InboxIndex clientIndex = settings.InboxIndex ?? new InboxIndex(new List<long>()); //index that represents what we already downloaded 
+                    // With no stored index a new one is made here, since the failure branches below
+                    // and resyncIndex use clientIndex directly.
                     List<Int64> rdpIds = GetMessageIdsToDownload(clientIndex, inoxIndexRes.Data);
                     string idsCSV = ToCsv(rdpIds);
 
@@ -597,6 +591,7 @@ namespace WelneVik.Impl
                                             fileStream.Close();
                                         }
                                         ;
+                                        attchPath = filePath;
                                     }
 
                                     if (string.IsNullOrEmpty(attchPath))
@@ -663,8 +658,7 @@ namespace WelneVik.Impl
                                     inboxFolder = null;
                                 }
 
-                                // Creates the index on the first successful download when no index
-                                // has been stored yet.
+                                // An index stored without an id list gets one here.
                                 if (clientIndex == null)
                                 {
                                     clientIndex = new InboxIndex(new List<long>());
@@ -674,6 +668,9 @@ namespace WelneVik.Impl
                                     clientIndex.IDs = new List<long>();
 
                                 clientIndex.IDs.Add(rid);
+                                // Saved after each message, so a later failure does not download it again.
+                                settings.InboxIndex = clientIndex;
+                                settings.Save();
 
                                 idx++;
                             }                            
@@ -713,16 +710,15 @@ namespace WelneVik.Impl
                         listener.SwitcToFinish();
 
                     // Cleared in finally, so the flag resets even after an exception. The early
-                    // ConfigureLater return leaves it true.
+                    // ConfigureLater return never sets it.
                     _synchInProgress = false;
                 }
             }
         }
 
         /// <summary>
-        /// Keeps only client ids that the server still lists and then saves the settings. This is
-        /// the only place in this class where the updated index is persisted, so ids added during a
-        /// sync that ends before this call are not saved.
+        /// Keeps only client ids that the server still lists and then saves the settings. The sync
+        /// also saves the index after each message it adds to Outlook.
         /// </summary>
         private void resyncIndex(InboxIndex clientIndex, InboxIndex serverIndex)
         {

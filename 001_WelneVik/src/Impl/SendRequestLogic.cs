@@ -47,27 +47,18 @@ namespace WelneVik.Impl
 
                 // Set the content length and write the data to the request stream.
                 request.ContentLength = dataStream.Length;
-                Stream newStream = request.GetRequestStream();
-                newStream.Write(dataStream, 0, dataStream.Length);
-                newStream.Close();
+                using (Stream newStream = request.GetRequestStream())
+                    newStream.Write(dataStream, 0, dataStream.Length);
 
-                // Get the response.
-                WebResponse response = request.GetResponse();
-
-                // Get the status.
-                string statusCode = ((HttpWebResponse)response).StatusDescription;
-
-                // Get the stream containing content returned by the server.
-                newStream = response.GetResponseStream();
-
-                // Open the stream using a StreamReader for easy access.
-                var reader = new StreamReader(newStream);
-                string str = reader.ReadToEnd();
-
-                reader.Close();
-                // Clean up the streams.
-                newStream.Close();
-                response.Close();
+                string str;
+                // Get the response; the streams are closed even when a read fails.
+                using (WebResponse response = request.GetResponse())
+                using (var reader = new StreamReader(response.GetResponseStream()))
+                {
+                    // Get the status.
+                    string statusCode = ((HttpWebResponse)response).StatusDescription;
+                    str = reader.ReadToEnd();
+                }
 
 
                 // The response is expected to be a status line followed by a message line;

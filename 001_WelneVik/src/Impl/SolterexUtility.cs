@@ -74,9 +74,8 @@ namespace WelneVik.Impl
             if (!fireCleanup) return;
             fireCleanup = false;
             bool canExit = false;
-            // The loop repeats the whole sequence after an exception. On Outlook 14 and 15 the
-            // catch block ends the loop instead. On any other version a failure is retried on the
-            // next pass.
+            // The catch block ends the loop on every Outlook version: the finally block releases
+            // the inspector after each pass, so a retry could only fail again.
             while (!canExit)
             {
                 Outlook._Application outlook = null;
@@ -135,17 +134,13 @@ namespace WelneVik.Impl
                 }
                 catch (Exception ex)
                 {
-                    if ((AddinExpress.MSO.ADXAddinModule.CurrentInstance as AddinModule).OutlookApp.Version.StartsWith("14") ||
-                        (AddinExpress.MSO.ADXAddinModule.CurrentInstance as AddinModule).OutlookApp.Version.StartsWith("15"))
-                        canExit = true;
+                    canExit = true;
 
                     Log.Error("Cleanup failed", ex);
                 }
                 finally
                 {
-                    // Runs on every pass, including a retry. After the first pass _inspector is
-                    // null, so a retry reads CurrentItem from a null reference and goes to the
-                    // catch block.
+                    // Runs once, after the single pass of the loop.
                     if (_inspector != null)
                     {
                         int refCount = Marshal.ReleaseComObject(_inspector);
@@ -162,8 +157,8 @@ namespace WelneVik.Impl
                     mailItem = null;
 
                     GC.Collect();
-                    // The progress window is switched to its finished state on every pass, whether
-                    // the pass succeeded or failed.
+                    // The progress window is switched to its finished state whether the pass
+                    // succeeded or failed.
                     _progressListener.SwitcToFinish();
                 }
             }
@@ -172,8 +167,8 @@ namespace WelneVik.Impl
         /// <summary>
         /// Copies the sent draft into the "Sent Items" folder of the add-in's own store and marks
         /// the copy as sent and read. It then deletes the temporary attachment files and clears the
-        /// shared send state. Any failure is wrapped in an ApplicationException and rethrown, so
-        /// the caller's retry rules apply.
+        /// shared send state. Any failure is wrapped in an ApplicationException and rethrown to the
+        /// caller, which logs it and ends the cleanup.
         /// </summary>
         private static void saveMessageToSentFolder(Outlook.MailItem item)
         {
@@ -222,6 +217,7 @@ namespace WelneVik.Impl
             emailItem.SaveSentMessageFolder = destFolder;
             emailItem.Save();
 
+            Marshal.ReleaseComObject(originalEmail);
             originalEmail = null;
 
             // Each status line is built from the final send status kept in _statusString, so the
@@ -348,9 +344,7 @@ namespace WelneVik.Impl
                 WebRequest webRequest = WebRequest.Create(SendParams.HOST + "Service/ValidateUserEx");
 
                 webRequest.Method = "POST";
-                // Values are inserted into the form body without URL encoding, so an '&' or '=' in
-                // a value changes how the fields are split.
-                string reqString = string.Format("Username={0}&Password={1}", username, password);
+                string reqString = string.Format("Username={0}&Password={1}", WebUtility.UrlEncode(username), WebUtility.UrlEncode(password));
                 byte[] requestBytes = UTF8Encoding.UTF8.GetBytes(reqString);
                 webRequest.ContentType = "application/x-www-form-urlencoded";
                 webRequest.ContentLength = requestBytes.Length;
@@ -403,7 +397,7 @@ namespace WelneVik.Impl
                 WebRequest webRequest = WebRequest.Create(SendParams.HOST + "Service/ValidateInboxPassphrase");
 
                 webRequest.Method = "POST";
-                string reqString = string.Format("Username={0}&Password={1}&InboxPassphrase={2}", username, password, inboxPassphrase);
+                string reqString = string.Format("Username={0}&Password={1}&InboxPassphrase={2}", WebUtility.UrlEncode(username), WebUtility.UrlEncode(password), WebUtility.UrlEncode(inboxPassphrase));
                 byte[] requestBytes = UTF8Encoding.UTF8.GetBytes(reqString);
                 webRequest.ContentType = "application/x-www-form-urlencoded";
                 webRequest.ContentLength = requestBytes.Length;
@@ -453,9 +447,9 @@ namespace WelneVik.Impl
             StringBuilder sb = new StringBuilder();
             for (int i = 0; i < recps.Count; i++)
             {
-                sb.Append(string.Format("recipientEmail={0}&", recps[i].Address));
+                sb.Append(string.Format("recipientEmail={0}&", WebUtility.UrlEncode(recps[i].Address)));
             }
-            string reqString = string.Format(sb.ToString()+"acctUsername={0}&acctPassword={1}", acctUsername, acctPassword);
+            string reqString = string.Format(sb.ToString()+"acctUsername={0}&acctPassword={1}", WebUtility.UrlEncode(acctUsername), WebUtility.UrlEncode(acctPassword));
             byte[] requestBytes = UTF8Encoding.UTF8.GetBytes(reqString);
             webRequest.ContentType = "application/x-www-form-urlencoded";
             webRequest.ContentLength = requestBytes.Length;
@@ -635,8 +629,8 @@ namespace WelneVik.Impl
                     {
                         Log.Debug("Message sent success. Starting cleanup task.");
 
-                        fireCleanup = true;
                         _progressListener = sendParams.ProgressListener;
+                        fireCleanup = true;
                     }
                     else if (wasError)
                     {
@@ -787,9 +781,14 @@ namespace WelneVik.Impl
             for (int i = 1; i <= atts.Count; i++)
             {
                 att = atts[i];
-                // GetFileName keeps only the last part of the path. Two attachments with the same
-                // name resolve to the same path, and the later one overwrites the earlier.
+                // GetFileName keeps only the last part of the path. An attachment whose name is
+                // already saved in the folder goes into a new folder, so it overwrites nothing.
                 string tempFile = Path.Combine(solterexTempFolder, Path.GetFileName(att.FileName));
+                if (File.Exists(tempFile))
+                {
+                    solterexTempFolder = CreateTempFolder();
+                    tempFile = Path.Combine(solterexTempFolder, Path.GetFileName(att.FileName));
+                }
                 files.Add(tempFile);
                 try
                 {
@@ -955,7 +954,7 @@ namespace WelneVik.Impl
             {
                 WebRequest webRequest = WebRequest.Create(SendParams.HOST + "Service/RemoveInboxPassphrase");
                 webRequest.Method = "POST";
-                string reqString = string.Format("Username={0}&Password={1}&InboxPassphrase={2}", username, password, inboxPassphrase);
+                string reqString = string.Format("Username={0}&Password={1}&InboxPassphrase={2}", WebUtility.UrlEncode(username), WebUtility.UrlEncode(password), WebUtility.UrlEncode(inboxPassphrase));
                 byte[] requestBytes = UTF8Encoding.UTF8.GetBytes(reqString);
                 webRequest.ContentType = "application/x-www-form-urlencoded";
                 webRequest.ContentLength = requestBytes.Length;
@@ -1000,7 +999,7 @@ namespace WelneVik.Impl
             {
                 WebRequest webRequest = WebRequest.Create(SendParams.HOST + "Service/EnableMessagingProfile1");
                 webRequest.Method = "POST";
-                string reqString = string.Format("Username={0}&Password={1}", username, password);
+                string reqString = string.Format("Username={0}&Password={1}", WebUtility.UrlEncode(username), WebUtility.UrlEncode(password));
                 byte[] requestBytes = UTF8Encoding.UTF8.GetBytes(reqString);
                 webRequest.ContentType = "application/x-www-form-urlencoded";
                 webRequest.ContentLength = requestBytes.Length;

@@ -57,13 +57,15 @@ namespace WelneVik.Impl
 
                 if (objAttach != null)
                     Marshal.ReleaseComObject(objAttach);
+                objAttach = null;
 
                 if (objAttachments != null)
                     Marshal.ReleaseComObject(objAttachments);
+                objAttachments = null;
 
-                // The success path already released these objects, and the finally block releases
-                // them again because the variables are not cleared.
+                // Cleared once released, so the finally block does not release them again.
                 Marshal.ReleaseComObject(objOutlookMsg);
+                objOutlookMsg = null;
             }
             catch (System.Exception ex)
             {

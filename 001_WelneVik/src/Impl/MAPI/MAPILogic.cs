@@ -69,7 +69,10 @@ namespace WelneVik.Impl.MAPI
                 try
                 {
                     IntPtr lpPropValue = IntPtr.Zero;
-                    IntPtr lpColumns = Marshal.AllocHGlobal(16);
+                    // ResolveName frees the entry's property array with MAPIFreeBuffer and puts its
+                    // own in its place, so the array must come from MAPIAllocateBuffer.
+                    IntPtr lpColumns;
+                    MAPI.MAPIAllocateBuffer(16, out lpColumns);
                     IntPtr lpRowChangeList = Marshal.AllocHGlobal(16);
 
                     // ADRENTRY layout: the first 8 bytes hold the tag and pad, the next 8 hold the
@@ -142,15 +145,14 @@ namespace WelneVik.Impl.MAPI
                                                 for (int j = 0; j < cProxy; j++)
                                                 {
                                                     lpProp = new IntPtr(Marshal.ReadInt32(new IntPtr(lpPropProxies.ToInt32() + 4 * j)));
-                                                    smtpAddress = Marshal.PtrToStringAnsi(lpProp);
+                                                    string proxyAddress = Marshal.PtrToStringAnsi(lpProp);
 
                                                     // Only the uppercase "SMTP:" prefix matches, so
                                                     // lowercase "smtp:" entries are skipped. If none
-                                                    // match, smtpAddress keeps the last proxy read,
-                                                    // including its prefix.
-                                                    if (smtpAddress.IndexOf("SMTP:") == 0)
+                                                    // match, smtpAddress stays empty.
+                                                    if (proxyAddress.IndexOf("SMTP:") == 0)
                                                     {
-                                                        smtpAddress = smtpAddress.Substring(5, smtpAddress.Length - 5);
+                                                        smtpAddress = proxyAddress.Substring(5, proxyAddress.Length - 5);
                                                         break;
                                                     }
                                                 }
@@ -159,7 +161,7 @@ namespace WelneVik.Impl.MAPI
                                         finally
                                         {
                                             if (lpProps != IntPtr.Zero)
-                                                Marshal.Release(lpProps);
+                                                MAPI.MAPIFreeBuffer(lpProps);
 
                                             if (lpEntryID != IntPtr.Zero)
                                                 Marshal.Release(lpEntryID);
@@ -171,10 +173,10 @@ namespace WelneVik.Impl.MAPI
                     }
                     finally
                     {
-                        // The memory written above is freed here, but the buffers ResolveName put
-                        // back into the list are not.
+                        // The entry's property array, the one written above or the one ResolveName
+                        // put in its place, goes back to MAPI; the rest was allocated here.
+                        MAPI.MAPIFreeBuffer(new IntPtr(Marshal.ReadInt32(new IntPtr(lpRowChangeList.ToInt32() + 12))));
                         Marshal.FreeHGlobal(lpPropValue);
-                        Marshal.FreeHGlobal(lpColumns);
                         Marshal.FreeHGlobal(lpRowChangeList);
                     }
 
@@ -182,6 +184,7 @@ namespace WelneVik.Impl.MAPI
                 finally
                 {
                     Marshal.ReleaseComObject(oAddrBook);
+                    MAPI.MAPIUninitialize();
                 }
             }
 
@@ -238,7 +241,8 @@ namespace WelneVik.Impl.MAPI
                                             object oAddrBook = Marshal.GetObjectForIUnknown(lpAdrBook);
 
                                             // The returned wrapper outlives this method; the
-                                            // caller must release it with ReleaseComObject.
+                                            // caller must release it with ReleaseComObject and
+                                            // then call MAPIUninitialize.
                                             if (oAddrBook != null)
                                                 return oAddrBook as IAddrBook;
                                         }
@@ -268,6 +272,7 @@ namespace WelneVik.Impl.MAPI
                 throw new System.ApplicationException("MAPI can not be initialized.");
             }
 
+            MAPI.MAPIUninitialize();
             return null;
         }
 
@@ -287,11 +292,13 @@ namespace WelneVik.Impl.MAPI
             IntPtr pPropSMTP = System.IntPtr.Zero;
             IntPtr pRawMailItem = System.IntPtr.Zero;
             IntPtr pMAPIProperty = System.IntPtr.Zero;
+            bool bInitialized = false;
 
             try
             {
-                // The initialize result is not checked here, unlike GetAddrBook.
-                MAPI.MAPIInitialize(System.IntPtr.Zero);
+                // A failed initialize is not an error here, unlike GetAddrBook; only a successful one
+                // is matched by MAPIUninitialize.
+                bInitialized = MAPI.MAPIInitialize(System.IntPtr.Zero) == MAPI.S_OK;
 
                 pRawMailItem = Marshal.GetIUnknownForObject(oMAPIObject);
                 Guid gIID_IMAPIProp = new Guid(MAPI.IID_IMAPIProp);
@@ -330,6 +337,9 @@ namespace WelneVik.Impl.MAPI
 
                 if (pRawMailItem != IntPtr.Zero)
                     Marshal.Release(pRawMailItem);
+
+                if (bInitialized)
+                    MAPI.MAPIUninitialize();
             }
 
             return strResult;
@@ -412,6 +422,12 @@ namespace WelneVik.Impl.MAPI
             /// <param name="lpBuffer"></param>
             [DllImport("MAPI32.DLL", EntryPoint = "MAPIFreeBuffer@4", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.StdCall)]
             public static extern void MAPIFreeBuffer(IntPtr lpBuffer);
+
+            [DllImport("MAPI32.DLL", EntryPoint = "MAPIAllocateBuffer@8", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.StdCall)]
+            public static extern int MAPIAllocateBuffer(uint cbSize, out IntPtr lppBuffer);
+
+            [DllImport("MAPI32.DLL", EntryPoint = "MAPIUninitialize@0", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.StdCall)]
+            public static extern void MAPIUninitialize();
 
             /// <summary>
             /// Wrapper um auf die MAPI_OLK32 Menthode zuzugreifen (Initialiserung eines MAPI Objekts zugreifen).
