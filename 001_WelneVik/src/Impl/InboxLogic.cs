@@ -659,11 +659,6 @@ namespace WelneVik.Impl
                                 }
 
                                 // An index stored without an id list gets one here.
-                                if (clientIndex == null)
-                                {
-                                    clientIndex = new InboxIndex(new List<long>());
-                                }
-
                                 if (clientIndex.IDs == null)
                                     clientIndex.IDs = new List<long>();
 

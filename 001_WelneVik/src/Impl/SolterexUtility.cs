@@ -783,12 +783,10 @@ namespace WelneVik.Impl
                 att = atts[i];
                 // GetFileName keeps only the last part of the path. An attachment whose name is
                 // already saved in the folder goes into a new folder, so it overwrites nothing.
-                string tempFile = Path.Combine(solterexTempFolder, Path.GetFileName(att.FileName));
-                if (File.Exists(tempFile))
-                {
+                string fileName = Path.GetFileName(att.FileName);
+                if (File.Exists(Path.Combine(solterexTempFolder, fileName)))
                     solterexTempFolder = CreateTempFolder();
-                    tempFile = Path.Combine(solterexTempFolder, Path.GetFileName(att.FileName));
-                }
+                string tempFile = Path.Combine(solterexTempFolder, fileName);
                 files.Add(tempFile);
                 try
                 {
